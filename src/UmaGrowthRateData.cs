@@ -1,4 +1,3 @@
-using Gallop;
 using System.Collections.Generic;
 using UnityEngine;
 
