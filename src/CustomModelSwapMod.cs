@@ -145,7 +145,8 @@ namespace UmamusumeSemiBots
             var slotOfName = new Dictionary<string, int>();
             for (int i = 0; i < ModelNames.Count; i++)
             {
-                if (OutfitName.IsMatch(ModelNames[i]) && ModelNames.Contains(OutfitName.Match(ModelNames[i]).Groups[1].Value))
+                var m = OutfitName.Match(ModelNames[i]);
+                if (m.Success && ModelNames.Contains(m.Groups[1].Value))
                     continue;
                 slotOfName[ModelNames[i]] = ModelOutfitGroups.Count;
                 ModelOutfitGroups.Add(new List<int> { i });
@@ -292,7 +293,6 @@ namespace UmamusumeSemiBots
         [HarmonyPatch(typeof(MenuPlayerHead), "Start")]
         internal class MenuPlayerHeadPatch
         {
-            internal const string SmolCopyName = "UmaSmol";
             internal static readonly List<MenuPlayerHead> _trackedHeads = new List<MenuPlayerHead>();
 
             [HarmonyPostfix]
@@ -309,37 +309,108 @@ namespace UmamusumeSemiBots
             {
                 if (head == null)
                     return;
+                RemoveSmolCopies(head.transform);
 
-                // Copies made earlier go (all of them: Destroy waits for the end of the frame).
-                foreach (Transform child in head.transform)
-                {
-                    if (child.name == SmolCopyName)
-                    {
-                        child.name = SmolCopyName + "_Old";
-                        Object.Destroy(child.gameObject);
-                    }
-                }
-
-                var player = Traverse.Create(head).Field("playerAvatar").GetValue<PlayerAvatar>();
-                GameObject copy = SpawnSmolCopy(player, head.transform);
+                var fields = Traverse.Create(head);
+                GameObject copy = SpawnSmolCopy(fields.Field("playerAvatar").GetValue<PlayerAvatar>(), head.transform);
                 if (copy != null)
                     copy.layer = head.gameObject.layer;
 
-                foreach (var r in head.GetComponentsInChildren<Renderer>(true))
-                {
-                    if (!IsUnderSmolCopy(r.transform, head.transform))
-                        r.enabled = copy == null;
-                }
+                var mesh = fields.Field("headMesh").GetValue<GameObject>();
+                if (mesh != null)
+                    mesh.SetActive(copy == null);
+            }
+        }
+
+        /// <summary>
+        /// The smol on a dead player's head: a copy of the model's Smol part driven by a
+        /// SmolSpectateAnimator (spectate, else ragdoll or idle after the fallback delay).
+        /// </summary>
+        [HarmonyPatch(typeof(PlayerDeathHead))]
+        internal class PlayerDeathHeadPatch
+        {
+            // The head is shown for a dead player: the smol of the player's model sits on it.
+            [HarmonyPatch("Trigger")]
+            [HarmonyPostfix]
+            static void Trigger_Postfix(PlayerDeathHead __instance)
+            {
+                RemoveSmolCopies(__instance.transform);
+                var player = Traverse.Create(__instance).Field("playerAvatar").GetValue<PlayerAvatar>();
+                var copy = SpawnSmolCopy(player, __instance.transform);
+                if (copy == null)
+                    return;
+
+                var smol = copy.AddComponent<SmolSpectateAnimator>();
+                smol.animator = copy.GetComponent<Animator>();
+                if (smol.animator == null)
+                    smol.animator = copy.GetComponentInChildren<Animator>(true);
+                smol.deathHead = __instance;
+                smol.Init();
+                smol.StartFallbackTimer();
+                if (IsSpectated(__instance))
+                    smol.EnableSpectateMode();
             }
 
-            static bool IsUnderSmolCopy(Transform t, Transform root)
+            [HarmonyPatch("SpectateStart")]
+            [HarmonyPostfix]
+            static void SpectateStart_Postfix(PlayerDeathHead __instance)
             {
-                for (; t != null && t != root; t = t.parent)
+                var smol = FindSmol(__instance);
+                if (smol != null)
+                    smol.EnableSpectateMode();
+            }
+
+            [HarmonyPatch("SpectateStop")]
+            [HarmonyPrefix]
+            static void SpectateStop_Prefix(PlayerDeathHead __instance, out bool __state)
+            {
+                __state = IsSpectated(__instance);
+            }
+
+            // Spectating ended: back through Reset and the fallback timer.
+            [HarmonyPatch("SpectateStop")]
+            [HarmonyPostfix]
+            static void SpectateStop_Postfix(PlayerDeathHead __instance, bool __state)
+            {
+                var smol = FindSmol(__instance);
+                if (!__state || smol == null)
+                    return;
+                smol.Reset();
+                smol.StartFallbackTimer();
+            }
+
+            // The player revived: the copy goes with the head.
+            [HarmonyPatch("Reset")]
+            [HarmonyPostfix]
+            static void Reset_Postfix(PlayerDeathHead __instance)
+            {
+                RemoveSmolCopies(__instance.transform);
+            }
+
+            static bool IsSpectated(PlayerDeathHead head)
+            {
+                return Traverse.Create(head).Field("spectated").GetValue<bool>();
+            }
+
+            static SmolSpectateAnimator FindSmol(PlayerDeathHead head)
+            {
+                return head.GetComponentsInChildren<SmolSpectateAnimator>(true)
+                    .FirstOrDefault(s => s.name == SmolCopyName);
+            }
+        }
+
+        const string SmolCopyName = "UmaSmol";
+
+        // Destroy waits for the end of the frame, so the copies are renamed to be left out at once.
+        static void RemoveSmolCopies(Transform parent)
+        {
+            foreach (Transform child in parent)
+            {
+                if (child.name == SmolCopyName)
                 {
-                    if (t.name.StartsWith(SmolCopyName))
-                        return true;
+                    child.name = SmolCopyName + "_Old";
+                    Object.Destroy(child.gameObject);
                 }
-                return false;
             }
         }
 
@@ -356,7 +427,7 @@ namespace UmamusumeSemiBots
                 return null;
 
             var copy = Object.Instantiate(smol.gameObject, parent);
-            copy.name = MenuPlayerHeadPatch.SmolCopyName;
+            copy.name = SmolCopyName;
             copy.transform.localPosition = Vector3.zero;
             copy.transform.localRotation = Quaternion.identity;
             copy.SetActive(true);

@@ -88,7 +88,7 @@ namespace UmamusumeSemiBots
                 section.gameObject.SetActive(false);
 
             var root = new GameObject("UmasSectionRoot");
-            var rootRt = root.AddComponent<RectTransform>();
+            root.AddComponent<RectTransform>();
             root.transform.SetParent(page.transform, false);
             if (section != null)
                 root.transform.localPosition = section.transform.localPosition;

@@ -118,12 +118,16 @@ namespace StandInGame
                 case "frames":
                 {
                     int n = (int)Number(a, 1);
+                    if (n < 0)
+                        throw Error("frames: a count of 0 or more");
                     RunFrames(n);
                     return $"ran {n} frames";
                 }
                 case "wait":
                 {
                     float s = Number(a, 1);
+                    if (s < 0f)
+                        throw Error("wait: seconds of 0 or more");
                     int n = Math.Max(1, (int)Math.Round(s / FrameTime));
                     RunFrames(n);
                     return $"waited {s.ToString(CultureInfo.InvariantCulture)} s ({n} frames)";
@@ -691,37 +695,44 @@ namespace StandInGame
 
         GameObject Shortcut(string name)
         {
-            switch (name.ToLowerInvariant())
+            switch (name)
             {
                 case "player": return LocalPlayer != null ? LocalPlayer.gameObject : null;
                 case "remote": return RemotePlayer != null ? RemotePlayer.gameObject : null;
                 case "menuavatar": return MenuAvatar != null ? MenuAvatar.gameObject : null;
                 case "page": return Page;
-                case "head": return LocalPlayer != null ? LocalPlayer.playerDeathHead.gameObject : null;
+                case "deathhead": return LocalPlayer != null ? LocalPlayer.playerDeathHead.gameObject : null;
                 default: return null;
             }
         }
 
-        // A shortcut (player, remote, menuavatar, page, head), a path "a/b/c" whose first part is a
-        // shortcut or any object's name, or a name searched depth-first.
+        // A shortcut (player, remote, menuavatar, page, deathhead) or any object's name (searched
+        // depth-first), then optionally "/child/..." parts, each a direct child or else a descendant.
         public GameObject Find(string nameOrPath)
         {
             if (string.IsNullOrWhiteSpace(nameOrPath))
                 return null;
             var parts = nameOrPath.Split('/');
-            var first = Shortcut(parts[0]);
-            if (first == null)
-                first = Roots().Select(r => DepthFirst(r.transform, parts[0])).FirstOrDefault(g => g != null);
-            if (first == null || parts.Length == 1)
-                return first;
-            var t = first.transform.Find(string.Join("/", parts.Skip(1)));
-            return t != null ? t.gameObject : null;
+            var cur = Shortcut(parts[0])?.transform;
+            if (cur == null)
+                cur = Roots().Select(r => DepthFirst(r.transform, parts[0])).FirstOrDefault(g => g != null)?.transform;
+            for (int i = 1; i < parts.Length && cur != null; i++)
+            {
+                var next = cur.Find(parts[i]);
+                if (next == null)
+                    next = cur.Cast<Transform>().Select(c => DepthFirst(c, parts[i])).FirstOrDefault(g => g != null)?.transform;
+                cur = next;
+            }
+            return cur != null ? cur.gameObject : null;
         }
 
         GameObject Resolve(string nameOrPath)
         {
             if (string.IsNullOrWhiteSpace(nameOrPath))
                 throw Error("missing object name");
+            var first = nameOrPath.Split('/')[0];
+            if (Shortcut(first) == null && new[] { "remote", "page" }.Contains(first))
+                throw Error($"no {first} in the scene now");
             return Find(nameOrPath) ?? throw Error("no object named " + nameOrPath);
         }
 
@@ -862,10 +873,12 @@ namespace StandInGame
             return c.GetType().Name + (parts.Count > 0 ? " " + string.Join(" ", parts) : "");
         }
 
-        // Objects that hold only a Transform, down to the leaves (bare bones), as a count.
+        // Bare bones (objects named as a humanoid bone, or Armature, holding only a Transform) down to
+        // the leaves, as a count; -1 when anything else is below.
         static int PlainCount(Transform t)
         {
-            if (t.GetComponents<Component>().Length > 1)
+            if (t.GetComponents<Component>().Length > 1
+                || t.name != "Armature" && !Enum.TryParse<HumanBodyBones>(t.name, out _))
                 return -1;
             int n = 1;
             foreach (Transform child in t)
@@ -892,7 +905,7 @@ namespace StandInGame
             int plain = t.childCount > 0 ? PlainCount(t) : -1;
             if (plain > 0)
             {
-                sb.Append(" (+").Append(plain - 1).Append(" bare objects below)\n");
+                sb.Append(" (+").Append(plain - 1).Append(" bare bones below)\n");
                 return;
             }
             sb.Append('\n');

@@ -1,4 +1,4 @@
-// The stand-in game's console: one command a line from standard input, its output printed after it.
+// Stand-in for the host game's executable: reads one command a line from standard input and prints its output.
 using System;
 using System.IO;
 
