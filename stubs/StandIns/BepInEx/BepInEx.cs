@@ -32,24 +32,20 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
         public ConfigFile Config { get; }
-        protected ManualLogSource Logger { get; }
         public PluginInfo Info { get; }
 
-        // The loader prepares Config, Logger and Info before AddComponent runs Awake.
+        // The loader prepares Config and Info before AddComponent runs Awake.
         protected BaseUnityPlugin()
         {
             var init = Bootstrap.Chainloader.Pending ?? Bootstrap.Chainloader.Prepare(GetType(), Bootstrap.Chainloader.DefaultConfigDir);
             Bootstrap.Chainloader.Pending = null;
             Info = init.info;
-            Info.Instance = this;
             Config = init.config;
-            Logger = init.logger;
         }
     }
 }
@@ -58,7 +54,7 @@ namespace BepInEx.Bootstrap
 {
     public static class Chainloader
     {
-        internal static (PluginInfo info, ConfigFile config, ManualLogSource logger)? Pending;
+        internal static (PluginInfo info, ConfigFile config)? Pending;
         internal static string DefaultConfigDir => Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
         static bool _loaded;
 
@@ -101,12 +97,12 @@ namespace BepInEx.Bootstrap
             return Plugins;
         }
 
-        internal static (PluginInfo info, ConfigFile config, ManualLogSource logger) Prepare(Type type, string configDir)
+        internal static (PluginInfo info, ConfigFile config) Prepare(Type type, string configDir)
         {
             var meta = type.GetCustomAttribute<BepInPlugin>() ?? new BepInPlugin(type.FullName, type.Name, "0.0.0");
             var info = new PluginInfo { Metadata = meta, Location = type.Assembly.Location };
             var config = new ConfigFile(Path.Combine(configDir, meta.GUID + ".cfg"), false);
-            return (info, config, new ManualLogSource(meta.Name));
+            return (info, config);
         }
     }
 }
@@ -121,9 +117,7 @@ namespace BepInEx.Logging
 
         public void LogInfo(object data) => Log("Info", data);
         public void LogMessage(object data) => Log("Message", data);
-        public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
 
         // Lines read "[Info   :Name] text", like the loader's console.
         void Log(string level, object data) =>
@@ -197,7 +191,7 @@ namespace BepInEx.Configuration
         readonly Dictionary<(string, string), string> _orphans = new Dictionary<(string, string), string>();
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
+        public bool SaveOnConfigSet { get; } = true;
 
         public ConfigFile(string configPath, bool saveOnInit)
         {

@@ -41,7 +41,6 @@ namespace UnityEngine
         }
 
         public bool isHuman => _isHuman;
-        public bool isValid => true;
     }
 
     public class RuntimeAnimatorController : Object
@@ -93,8 +92,6 @@ namespace UnityEngine
 
         public float length => _length;
         public float normalizedTime => _normalizedTime;
-        public int shortNameHash => _name == null ? 0 : Animator.StringToHash(_name);
-        public int fullPathHash => _name == null ? 0 : Animator.StringToHash("Base Layer." + _name);
     }
 
     public class Animator : Behaviour
@@ -109,16 +106,10 @@ namespace UnityEngine
         [NonSerialized] private int _state;
         [NonSerialized] private float _time;
         [NonSerialized] private Dictionary<int, float> _floats = new Dictionary<int, float>();
-        [NonSerialized] private Dictionary<int, int> _ints = new Dictionary<int, int>();
         [NonSerialized] private Dictionary<int, bool> _bools = new Dictionary<int, bool>();
         [NonSerialized] private List<string> _triggers = new List<string>();
         [NonSerialized] private Vector3[] _ikPos = new Vector3[4];
-        [NonSerialized] private Quaternion[] _ikRot =
-            { Quaternion.identity, Quaternion.identity, Quaternion.identity, Quaternion.identity };
         [NonSerialized] private float[] _ikPosWeight = new float[4];
-        [NonSerialized] private float[] _ikRotWeight = new float[4];
-        [NonSerialized] private Vector3[] _hintPos = new Vector3[4];
-        [NonSerialized] private float[] _hintWeight = new float[4];
         [NonSerialized] private Vector3 _lookAtPos;
         [NonSerialized] private float _lookAtWeight;
 
@@ -237,23 +228,13 @@ namespace UnityEngine
                 Play(id, 0, 0f);
         }
 
-        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
-        public void ResetTrigger(int id) => _bools[id] = false;
-
-        public void SetBool(string name, bool value) => _bools[StringToHash(name)] = value;
         public void SetBool(int id, bool value) => _bools[id] = value;
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => _bools.TryGetValue(id, out var v) && v;
 
-        public void SetFloat(string name, float value) => _floats[StringToHash(name)] = value;
         public void SetFloat(int id, float value) => _floats[id] = value;
         public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => _floats.TryGetValue(id, out var v) ? v : 0f;
-
-        public void SetInteger(string name, int value) => _ints[StringToHash(name)] = value;
-        public void SetInteger(int id, int value) => _ints[id] = value;
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => _ints.TryGetValue(id, out var v) ? v : 0;
 
         public void Rebind()
         {
@@ -291,27 +272,20 @@ namespace UnityEngine
         }
 
         public void SetIKPosition(AvatarIKGoal goal, Vector3 goalPosition) => _ikPos[(int)goal] = goalPosition;
-        public void SetIKRotation(AvatarIKGoal goal, Quaternion goalRotation) => _ikRot[(int)goal] = goalRotation;
         public void SetIKPositionWeight(AvatarIKGoal goal, float value) => _ikPosWeight[(int)goal] = value;
-        public void SetIKRotationWeight(AvatarIKGoal goal, float value) => _ikRotWeight[(int)goal] = value;
         public Vector3 GetIKPosition(AvatarIKGoal goal) => _ikPos[(int)goal];
-        public Quaternion GetIKRotation(AvatarIKGoal goal) => _ikRot[(int)goal];
         public float GetIKPositionWeight(AvatarIKGoal goal) => _ikPosWeight[(int)goal];
-        public float GetIKRotationWeight(AvatarIKGoal goal) => _ikRotWeight[(int)goal];
 
-        public void SetIKHintPosition(AvatarIKHint hint, Vector3 hintPosition) => _hintPos[(int)hint] = hintPosition;
-        public void SetIKHintPositionWeight(AvatarIKHint hint, float value) => _hintWeight[(int)hint] = value;
-        public Vector3 GetIKHintPosition(AvatarIKHint hint) => _hintPos[(int)hint];
-        public float GetIKHintPositionWeight(AvatarIKHint hint) => _hintWeight[(int)hint];
+        // IK rotations and elbow hints are accepted and dropped: nothing reads them back.
+        public void SetIKRotation(AvatarIKGoal goal, Quaternion goalRotation) { }
+        public void SetIKRotationWeight(AvatarIKGoal goal, float value) { }
+        public void SetIKHintPosition(AvatarIKHint hint, Vector3 hintPosition) { }
+        public void SetIKHintPositionWeight(AvatarIKHint hint, float value) { }
 
         public void SetLookAtPosition(Vector3 lookAtPosition) => _lookAtPos = lookAtPosition;
 
         // Only the overall weight is kept; body/head/eyes/clamp weights are accepted and dropped.
         public void SetLookAtWeight(float weight) => _lookAtWeight = weight;
-        public void SetLookAtWeight(float weight, float bodyWeight) => _lookAtWeight = weight;
-        public void SetLookAtWeight(float weight, float bodyWeight, float headWeight) => _lookAtWeight = weight;
-        public void SetLookAtWeight(float weight, float bodyWeight, float headWeight, float eyesWeight) =>
-            _lookAtWeight = weight;
         public void SetLookAtWeight(float weight, float bodyWeight, float headWeight, float eyesWeight,
             float clampWeight) => _lookAtWeight = weight;
     }

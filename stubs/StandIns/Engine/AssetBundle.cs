@@ -36,7 +36,7 @@
 //   SkinnedMeshRenderer mesh=<name>, root=<path from the object's parent> (bones: root and all below)
 //   anything else       sets a public field or property: number, bool, string or enum.
 //
-// GetAllAssetNames() gives "<name>.prefab|.png|.controller|.mat|.asset"; LoadAsset takes the name
+// Assets are keyed "<name>.prefab|.png|.controller|.mat|.asset"; LoadAsset takes the name
 // with or without that extension, any letter case.
 using System;
 using System.Collections.Generic;
@@ -75,11 +75,6 @@ namespace UnityEngine
             return bundle;
         }
 
-        public Object[] LoadAllAssets() => LoadAllAssets(typeof(Object));
-
-        public Object[] LoadAllAssets(Type type) =>
-            _assets.Select(a => a.Value).Where(type.IsInstanceOfType).ToArray();
-
         public T[] LoadAllAssets<T>() where T : Object => _assets.Select(a => a.Value).OfType<T>().ToArray();
 
         public Object LoadAsset(string name, Type type)
@@ -95,18 +90,6 @@ namespace UnityEngine
         }
 
         public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
-
-        public string[] GetAllAssetNames() => _assets.Select(a => a.Key).ToArray();
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects)
-            {
-                foreach (var a in _assets)
-                    DestroyImmediate(a.Value);
-            }
-            _assets.Clear();
-        }
 
         private sealed class Line
         {

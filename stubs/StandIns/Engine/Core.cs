@@ -30,8 +30,6 @@ namespace UnityEngine
             }
         }
 
-        public int GetInstanceID() => _id;
-
         internal Object CloneAsset()
         {
             var copy = (Object)MemberwiseClone();
@@ -72,18 +70,7 @@ namespace UnityEngine
             if (go != null) go.transform.root.gameObject._keep = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, true);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, false);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)Cloner.Clone(original, parent, worldPositionStays, false);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            var clone = (T)Cloner.Clone(original, null, false, true);
-            var t = (clone as GameObject)?.transform ?? (clone as Component)?.transform;
-            if (t != null) { t.position = position; t.rotation = rotation; }
-            return clone;
-        }
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent);
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
 
@@ -99,8 +86,6 @@ namespace UnityEngine
             }
             return found.ToArray();
         }
-
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
     public sealed class GameObject : Object
@@ -110,11 +95,6 @@ namespace UnityEngine
         [NonSerialized] internal bool _inScene;
         [NonSerialized] internal bool _keep;
         [NonSerialized] int _layer;
-        public string tag = "Untagged";
-
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         public GameObject(string name) : this(name, false)
         {
@@ -135,7 +115,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)_components[0];
-        public GameObject gameObject => this;
 
         public int layer
         {
@@ -145,7 +124,6 @@ namespace UnityEngine
 
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform._parent == null || transform._parent.gameObject.activeInHierarchy);
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
@@ -247,14 +225,6 @@ namespace UnityEngine
         public GameObject gameObject => _go;
         public Transform transform => _go?.transform;
 
-        public string tag
-        {
-            get => _go.tag;
-            set => _go.tag = value;
-        }
-
-        public bool CompareTag(string t) => _go.tag == t;
-        public Component GetComponent(Type type) => _go.GetComponent(type);
         public T GetComponent<T>() => _go.GetComponent<T>();
         public T[] GetComponents<T>() => _go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => _go.GetComponentInChildren<T>(includeInactive);
@@ -335,12 +305,6 @@ namespace UnityEngine
             _coroutines.Remove(routine);
         }
 
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var co in _coroutines.ToArray())
-                if (co._stack.Contains(routine)) StopCoroutine(co);
-        }
-
         public void StopAllCoroutines()
         {
             foreach (var co in _coroutines.ToArray()) StopCoroutine(co);
@@ -350,7 +314,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime => deltaTime;
         public static float time { get; internal set; }
         public static int frameCount { get; internal set; }
     }
@@ -374,7 +337,6 @@ namespace UnityEngine
     {
         internal static HashSet<KeyCode> _down = new HashSet<KeyCode>();
         public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
-        public static bool GetKey(KeyCode key) => _down.Contains(key);
     }
 
     public static class Debug
@@ -388,9 +350,6 @@ namespace UnityEngine
     public struct LayerMask
     {
         internal static readonly Dictionary<int, string> _names = new Dictionary<int, string> { { 0, "Default" } };
-        public int value;
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
 
         public static int NameToLayer(string layerName)
         {
@@ -416,7 +375,6 @@ namespace UnityEngine
         static int _assetDepth;
 
         public static Action<string> LogSink = Console.WriteLine;
-        public static bool InFrame { get; private set; }
 
         public static void DefineLayer(int index, string name) => LayerMask._names[index] = name;
         public static void PressKey(KeyCode key) => _pressed.Add(key);
@@ -433,7 +391,6 @@ namespace UnityEngine
         // Runs one frame of the given length, in Unity's order of events.
         public static void RunFrame(float dt)
         {
-            InFrame = true;
             Time.deltaTime = dt;
             Time.time += dt;
             Time.frameCount++;
@@ -485,7 +442,6 @@ namespace UnityEngine
                 _pending.Remove(p);
                 DestroyNow(p.obj);
             }
-            InFrame = false;
             Input._down.Clear();
         }
 
@@ -577,8 +533,10 @@ namespace UnityEngine
             if (obj._destroyed) return;
             if (obj is GameObject go)
             {
-                go.transform.SetParent(null, false);
+                // Destroyed first, so that leaving its parent wakes nothing.
                 DestroyTree(go);
+                go.transform._parent?._children.Remove(go.transform);
+                go.transform._parent = null;
             }
             else if (obj is Transform)
             {

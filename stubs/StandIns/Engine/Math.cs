@@ -14,20 +14,13 @@ namespace UnityEngine
         public static Vector2 zero => new Vector2(0f, 0f);
         public static Vector2 one => new Vector2(1f, 1f);
         public float sqrMagnitude => x * x + y * y;
-        public float magnitude => (float)Math.Sqrt(sqrMagnitude);
-        public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => a * d;
-        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
         // Unity compares vectors approximately (squared distance below 1e-10).
         public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
 
         public bool Equals(Vector2 o) => x.Equals(o.x) && y.Equals(o.y);
         public override bool Equals(object o) => o is Vector2 v && Equals(v);
@@ -40,7 +33,6 @@ namespace UnityEngine
         public float x, y, z;
 
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
 
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
@@ -76,9 +68,7 @@ namespace UnityEngine
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
@@ -103,10 +93,6 @@ namespace UnityEngine
             return dx * dx + dy * dy + dz * dz + dw * dw < 9.99999944E-11f;
         }
         public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
-        public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
-        public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
-        public static implicit operator Vector4(Vector2 v) => new Vector4(v.x, v.y, 0f, 0f);
-        public static implicit operator Vector2(Vector4 v) => new Vector2(v.x, v.y);
 
         public bool Equals(Vector4 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
         public override bool Equals(object o) => o is Vector4 v && Equals(v);
@@ -141,9 +127,6 @@ namespace UnityEngine
                 (xz - wy) * p.x + (yz + wx) * p.y + (1f - (xx + yy)) * p.z);
         }
 
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
         public static Quaternion Inverse(Quaternion q)
@@ -164,40 +147,6 @@ namespace UnityEngine
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
-
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                // Reads the angles back from the rotation matrix M = Ry * Rx * Rz.
-                double qx = x, qy = y, qz = z, qw = w;
-                double m02 = 2 * (qx * qz + qw * qy), m22 = 1 - 2 * (qx * qx + qy * qy);
-                double m10 = 2 * (qx * qy + qw * qz), m11 = 1 - 2 * (qx * qx + qz * qz);
-                double m12 = 2 * (qy * qz - qw * qx), cx = Math.Sqrt(m10 * m10 + m11 * m11);
-                double ex = Math.Atan2(-m12, cx), ey, ez;
-                if (cx > 1e-4)
-                {
-                    ey = Math.Atan2(m02, m22);
-                    ez = Math.Atan2(m10, m11);
-                }
-                else
-                {
-                    // Gimbal lock: Z folds into Y.
-                    ey = Math.Atan2(-2 * (qx * qz - qw * qy), 1 - 2 * (qy * qy + qz * qz));
-                    ez = 0;
-                }
-                return new Vector3(Wrap360(ex), Wrap360(ey), Wrap360(ez));
-            }
-            set { this = Euler(value); }
-        }
-
-        static float Wrap360(double radians)
-        {
-            float a = (float)(radians * (180.0 / Math.PI) % 360.0);
-            return a < 0f ? (a + 360f) % 360f : a;
-        }
-
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
         // Builds the rotation whose +Z is forward and whose +Y leans toward upwards.
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -292,19 +241,14 @@ namespace UnityEngine
     {
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
-        public const float Rad2Deg = 180f / PI;
 
         public static float Abs(float f) => Math.Abs(f);
-        public static int Abs(int v) => Math.Abs(v);
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Min(float a, float b) => a < b ? a : b;
-        public static int Min(int a, int b) => a < b ? a : b;
-        public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
 
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
-        public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
 
         // t is clamped to 0..1.
@@ -320,7 +264,6 @@ namespace UnityEngine
         public float r, g, b, a;
 
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-        public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
         public static Color black => new Color(0f, 0f, 0f, 1f);
@@ -342,8 +285,6 @@ namespace UnityEngine
 
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
 
-        public Vector2 size => new Vector2(width, height);
-
         public override string ToString() =>
             "(x:" + MathFormat.F2(x) + ", y:" + MathFormat.F2(y) + ", width:" + MathFormat.F2(width) + ", height:" + MathFormat.F2(height) + ")";
     }
@@ -352,13 +293,8 @@ namespace UnityEngine
     {
         static System.Random _rng = new System.Random();
 
-        public static void InitState(int seed) { _rng = new System.Random(seed); }
-
         public static float value => (float)_rng.NextDouble();
         public static float Range(float min, float max) => min + (max - min) * value;
-
-        // The maximum is exclusive; equal bounds give min.
-        public static int Range(int min, int max) => max > min ? _rng.Next(min, max) : min;
 
         public static Vector3 insideUnitSphere
         {

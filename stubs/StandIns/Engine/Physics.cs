@@ -17,8 +17,6 @@ namespace UnityEngine
         public float angularDrag = 0.05f;
         public Vector3 velocity;
         public Vector3 angularVelocity;
-        public bool isKinematic;
-        public bool useGravity = true;
         public RigidbodyInterpolation interpolation;
         public CollisionDetectionMode collisionDetectionMode;
         public float maxAngularVelocity = 7f;
@@ -39,14 +37,7 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        [SerializeField] bool m_Enabled = true;
         public bool isTrigger;
-
-        public bool enabled
-        {
-            get => m_Enabled;
-            set => m_Enabled = value;
-        }
     }
 
     public class CapsuleCollider : Collider
@@ -126,15 +117,10 @@ namespace UnityEngine
                 _ignored.Remove((collider2, collider1));
             }
         }
-
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) =>
-            _ignored.Contains((collider1, collider2));
     }
 
     public class Light : Behaviour
     {
         public int cullingMask = -1;
-        public float intensity = 1f;
-        public float range = 10f;
     }
 }

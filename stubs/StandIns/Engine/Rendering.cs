@@ -135,12 +135,6 @@ namespace UnityEngine
             set => _materials = value == null ? new Material[0] : (Material[])value.Clone();
         }
 
-        public Material sharedMaterial
-        {
-            get => _materials.Length > 0 ? _materials[0] : null;
-            set => SetFirst(value);
-        }
-
         // The first read replaces each shared material with this renderer's own copy.
         public Material[] materials
         {
@@ -256,15 +250,6 @@ namespace UnityEngine
             set => Array.Resize(ref _positions, Math.Max(0, value));
         }
 
-        public void SetPosition(int index, Vector3 position)
-        {
-            if (index >= 0 && index < _positions.Length)
-                _positions[index] = position;
-        }
-
-        public Vector3 GetPosition(int index) =>
-            index >= 0 && index < _positions.Length ? _positions[index] : Vector3.zero;
-
         // Sets up to positionCount points; the count itself does not change.
         public void SetPositions(Vector3[] positions)
         {
@@ -320,7 +305,6 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        private Shader _shader;
         private Dictionary<int, float> _floats = new Dictionary<int, float>();
         // Colours are kept as vectors, as Unity does.
         private Dictionary<int, Vector4> _vectors = new Dictionary<int, Vector4>();
@@ -329,22 +313,14 @@ namespace UnityEngine
         public Material(Shader shader)
         {
             name = "";
-            _shader = shader;
         }
 
         public Material(Material source)
         {
             name = source.name;
-            _shader = source._shader;
             _floats = new Dictionary<int, float>(source._floats);
             _vectors = new Dictionary<int, Vector4>(source._vectors);
             _textures = new Dictionary<int, Texture>(source._textures);
-        }
-
-        public Shader shader
-        {
-            get => _shader;
-            set => _shader = value;
         }
 
         public Color color
@@ -353,17 +329,12 @@ namespace UnityEngine
             set => SetColor("_Color", value);
         }
 
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-
         public bool HasProperty(int nameID) =>
             _floats.ContainsKey(nameID) || _vectors.ContainsKey(nameID) || _textures.ContainsKey(nameID);
 
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => _floats.TryGetValue(nameID, out var v) ? v : 0f;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => _floats[nameID] = value;
 
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
         public Vector4 GetVector(int nameID) => _vectors.TryGetValue(nameID, out var v) ? v : new Vector4(0f, 0f, 0f, 0f);
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => _vectors[nameID] = value;
@@ -379,8 +350,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => _vectors[nameID] = new Vector4(value.r, value.g, value.b, value.a);
 
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => _textures.TryGetValue(nameID, out var t) ? t : null;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => _textures[nameID] = value;
 
@@ -389,12 +358,6 @@ namespace UnityEngine
         {
             int id = Shader.PropertyToID(name + "_ST");
             return _vectors.TryGetValue(id, out var v) ? v : new Vector4(1f, 1f, 0f, 0f);
-        }
-
-        public Vector2 GetTextureOffset(string name)
-        {
-            var st = GetST(name);
-            return new Vector2(st.z, st.w);
         }
 
         public Vector2 GetTextureScale(string name)
@@ -449,30 +412,17 @@ namespace UnityEngine
     public class Sprite : Object
     {
         private Texture2D _texture;
-        private Rect _rect;
-        private Vector2 _pivot;
-        private float _pixelsPerUnit;
 
         private Sprite()
         {
             name = "";
         }
 
-        // pivot is given relative to the rect (0..1); the pivot property reads it in pixels.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
-            return new Sprite
-            {
-                _texture = texture,
-                _rect = rect,
-                _pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                _pixelsPerUnit = pixelsPerUnit,
-            };
+            return new Sprite { _texture = texture };
         }
 
         public Texture2D texture => _texture;
-        public Rect rect => _rect;
-        public Vector2 pivot => _pivot;
-        public float pixelsPerUnit => _pixelsPerUnit;
     }
 }

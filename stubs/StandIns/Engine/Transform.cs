@@ -16,17 +16,12 @@ namespace UnityEngine
         internal Quaternion _localRotation = Quaternion.identity;
         internal Vector3 _localScale = Vector3.one;
 
-        public Transform parent
-        {
-            get => _parent;
-            set => SetParent(value, true);
-        }
+        public Transform parent => _parent;
 
         public Transform root => _parent == null ? this : _parent.root;
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
         public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
-        public int GetSiblingIndex() => _parent == null ? 0 : _parent._children.IndexOf(this);
 
         public void SetSiblingIndex(int index)
         {
@@ -36,9 +31,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -80,7 +72,6 @@ namespace UnityEngine
 
         public Vector3 localEulerAngles
         {
-            get => _localRotation.eulerAngles;
             set => _localRotation = Quaternion.Euler(value);
         }
 
@@ -94,12 +85,6 @@ namespace UnityEngine
         {
             get => _parent == null ? _localRotation : _parent.rotation * _localRotation;
             set => _localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
-        }
-
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
         }
 
         public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
@@ -120,7 +105,6 @@ namespace UnityEngine
             return new Vector3(Div(v.x, _localScale.x), Div(v.y, _localScale.y), Div(v.z, _localScale.z));
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         // Finds a child by name, or a descendant by a path such as "a/b/c"; inactive objects count.
@@ -167,7 +151,7 @@ namespace UnityEngine
     {
         static readonly Assembly EngineAssembly = typeof(Object).Assembly;
 
-        internal static Object Clone(Object original, Transform parent, bool worldStays, bool keepWorld)
+        internal static Object Clone(Object original, Transform parent)
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
@@ -184,13 +168,7 @@ namespace UnityEngine
             foreach (var pair in map.ToArray())
                 if (pair.Key is Component) CopyFields(pair.Key, pair.Value, map);
             root._name = source._name + "(Clone)";
-            if (keepWorld)
-            {
-                root.transform._localPosition = source.transform.position;
-                root.transform._localRotation = source.transform.rotation;
-                root.transform._localScale = source.transform.lossyScale;
-            }
-            if (parent != null) root.transform.SetParent(parent, worldStays);
+            if (parent != null) root.transform.SetParent(parent, false);
             else StandInRuntime.RefreshTree(root);
             return map[original];
         }
@@ -199,7 +177,7 @@ namespace UnityEngine
         {
             var go = new GameObject(source._name, source.transform is RectTransform)
             {
-                _active = source._active, layer = source.layer, tag = source.tag,
+                _active = source._active, layer = source.layer,
             };
             map[source] = go;
             map[source.transform] = go.transform;

@@ -30,7 +30,6 @@ namespace UnityEngine.Events
         readonly List<UnityAction> _listeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
         public void RemoveAllListeners() => _listeners.Clear();
 
         // Listeners added or removed during Invoke take effect from the next Invoke.
@@ -46,12 +45,10 @@ namespace UnityEngine.EventSystems
 {
     public interface IEventSystemHandler { }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
 
     public class EventSystem : MonoBehaviour
     {
-        public static EventSystem current { get; set; }
+        public static EventSystem current { get; }
     }
 
     public class BaseEventData
@@ -61,8 +58,6 @@ namespace UnityEngine.EventSystems
 
     public class PointerEventData : BaseEventData
     {
-        public Vector2 position;
-
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
     }
 }
@@ -75,16 +70,11 @@ namespace UnityEngine.UI
     public class Graphic : MonoBehaviour
     {
         public Color color = Color.white;
-        public bool raycastTarget = true;
     }
 
     public class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-
         public Sprite sprite;
-        public Type type;
-        public bool preserveAspect;
     }
 
     // Clicking an active, enabled and interactable button invokes onClick.
@@ -119,7 +109,6 @@ namespace UnityEngine.UI
 
     public class LayoutElement : MonoBehaviour
     {
-        public bool ignoreLayout;
         public float minWidth = -1f;
         public float minHeight = -1f;
         public float preferredWidth = -1f;
@@ -143,10 +132,8 @@ namespace TMPro
     {
         public string text;
         public float fontSize = 36f;
-        public float fontSizeMin = 18f;
         public float fontSizeMax = 72f;
         public bool enableAutoSizing;
-        public bool enableWordWrapping = true;
         public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
         public TMP_FontAsset font;
     }

@@ -3,7 +3,6 @@
 // game plays remote players through SimulatePlayerJoin and DeliverRemoteRpc.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using Photon.Realtime;
@@ -15,13 +14,11 @@ namespace Photon.Realtime
     {
         public int ActorNumber { get; }
         public string NickName { get; set; }
-        public bool IsLocal { get; }
 
-        public Player(int actorNumber, string nickName, bool isLocal = false)
+        public Player(int actorNumber, string nickName)
         {
             ActorNumber = actorNumber;
             NickName = nickName;
-            IsLocal = isLocal;
         }
 
         public override string ToString() => $"#{ActorNumber:00} '{NickName}'";
@@ -39,28 +36,10 @@ namespace Photon.Pun
 
     public struct PhotonMessageInfo
     {
-        public Player Sender;
-        public PhotonView photonView;
-
-        public PhotonMessageInfo(Player sender, PhotonView view)
-        {
-            Sender = sender;
-            photonView = view;
-        }
     }
 
     public class PhotonStream
     {
-        readonly List<object> _data = new List<object>();
-        int _read;
-
-        public PhotonStream(bool write) { IsWriting = write; }
-
-        public bool IsWriting { get; }
-        public bool IsReading => !IsWriting;
-
-        public void SendNext(object obj) => _data.Add(obj);
-        public object ReceiveNext() => _read < _data.Count ? _data[_read++] : null;
     }
 
     public interface IPunObservable
@@ -97,28 +76,17 @@ namespace Photon.Pun
             bool remote = target != RpcTarget.MasterClient || !PhotonNetwork.IsMasterClient;
             if (remote)
             {
-                PhotonNetwork.SentRpcs.Add(new PhotonNetwork.SentRpc(this, methodName, target, parameters));
+                PhotonNetwork.SentRpcs.Add(new PhotonNetwork.SentRpc(methodName, target, parameters));
                 string to = target == RpcTarget.MasterClient ? "MasterClient" : "Others";
                 PhotonNetwork.Log($"RPC {methodName}({string.Join(", ", parameters)}) -> {to} (view {ViewID}, {target})");
             }
             if (local)
-                PhotonNetwork.Execute(this, methodName, parameters, PhotonNetwork.LocalPlayer);
+                PhotonNetwork.Execute(this, methodName, parameters);
         }
     }
 
     public class MonoBehaviourPun : MonoBehaviour
     {
-        [NonSerialized] PhotonView _photonView;
-
-        public PhotonView photonView
-        {
-            get
-            {
-                if (_photonView == null)
-                    _photonView = GetComponent<PhotonView>();
-                return _photonView;
-            }
-        }
     }
 
     // Listens for room events while enabled.
@@ -133,14 +101,12 @@ namespace Photon.Pun
     {
         public sealed class SentRpc
         {
-            public PhotonView View { get; }
             public string MethodName { get; }
             public RpcTarget Target { get; }
             public object[] Args { get; }
 
-            public SentRpc(PhotonView view, string methodName, RpcTarget target, object[] args)
+            public SentRpc(string methodName, RpcTarget target, object[] args)
             {
-                View = view;
                 MethodName = methodName;
                 Target = target;
                 Args = args;
@@ -153,9 +119,8 @@ namespace Photon.Pun
         // Every RPC that would have left this process, oldest first.
         public static readonly List<SentRpc> SentRpcs = new List<SentRpc>();
 
-        public static Player LocalPlayer { get; } = new Player(1, "Player", true);
-        public static bool IsMasterClient { get; set; } = true;
-        public static Player[] PlayerList => new[] { LocalPlayer }.Concat(_players).ToArray();
+        public static Player LocalPlayer { get; } = new Player(1, "Player");
+        public static bool IsMasterClient { get; } = true;
 
         public static void AddCallbackTarget(object target)
         {
@@ -180,7 +145,7 @@ namespace Photon.Pun
         {
             args = args ?? new object[0];
             Log($"RPC {methodName}({string.Join(", ", args)}) <- {view.Owner} (view {view.ViewID})");
-            Execute(view, methodName, args, view.Owner);
+            Execute(view, methodName, args);
         }
 
         // Clears the sent RPCs and the joined players.
@@ -192,9 +157,8 @@ namespace Photon.Pun
 
         internal static void Log(string message) => StandInRuntime.LogSink?.Invoke("[PUN] " + message);
 
-        // Calls each [PunRPC] method of that name and argument count on the view's GameObject; a
-        // trailing PhotonMessageInfo parameter is filled in.
-        internal static void Execute(PhotonView view, string methodName, object[] args, Player sender)
+        // Calls each [PunRPC] method of that name and argument count on the view's GameObject.
+        internal static void Execute(PhotonView view, string methodName, object[] args)
         {
             bool found = false;
             foreach (var mb in view.GetComponents<MonoBehaviour>())
@@ -203,18 +167,12 @@ namespace Photon.Pun
                 {
                     if (m.Name != methodName || m.GetCustomAttribute<PunRPC>() == null)
                         continue;
-                    var ps = m.GetParameters();
-                    object[] call;
-                    if (ps.Length == args.Length)
-                        call = args;
-                    else if (ps.Length == args.Length + 1 && ps[ps.Length - 1].ParameterType == typeof(PhotonMessageInfo))
-                        call = args.Concat(new object[] { new PhotonMessageInfo(sender, view) }).ToArray();
-                    else
+                    if (m.GetParameters().Length != args.Length)
                         continue;
                     found = true;
                     try
                     {
-                        m.Invoke(mb, call);
+                        m.Invoke(mb, args);
                     }
                     catch (TargetInvocationException e)
                     {
