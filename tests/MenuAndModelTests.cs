@@ -234,6 +234,45 @@ namespace UmamusumeSemiBots.Tests
         }
 
         [Fact]
+        public void Expression_VoiceTalksEyesBlinkSmolFaceAndMenuCopyFollow()
+        {
+            var game = OpenTab();
+            Do(game, "click UmaTile_SpecialWeek");
+            Do(game, "frames 3");
+            var model = Mod(game).currentModelInstance.transform;
+            var body = model.Find("Body").GetComponent<SkinnedMeshRenderer>();
+            int talk = body.sharedMesh.GetBlendShapeIndex("Mouth_24_0");
+            int blink = body.sharedMesh.GetBlendShapeIndex("Eye_2_L");
+
+            // Voice loudness drives the talking shape, and it closes again in silence.
+            Do(game, "voice 0.2");
+            Do(game, "frames 20");
+            Assert.InRange(body.GetBlendShapeWeight(talk), 90f, 100f);
+            Do(game, "voice 0");
+            Do(game, "frames 30");
+            Assert.InRange(body.GetBlendShapeWeight(talk), 0f, 1f);
+
+            // The eyes blink within the first 3 s.
+            float closed = 0f;
+            for (int i = 0; i < 200; i++)
+            {
+                game.RunFrames(1);
+                closed = System.Math.Max(closed, body.GetBlendShapeWeight(blink));
+            }
+            Assert.True(closed >= 95f, $"blink reached {closed}");
+
+            // Happy moves the smol's eyebrow atlas cell, and the menu copy wears it too.
+            Do(game, "key 1");
+            Do(game, "frames 30");
+            var eyebrows = model.Find("Smol/Mesh").GetComponent<SkinnedMeshRenderer>().materials[2];
+            Assert.Equal(new Vector4(1f, 1f, 0.25f, 0f), eyebrows.GetVector(Shader.PropertyToID("_MainTex_ST")));
+            var menuCopy = game.MenuAvatar.transform.Find("ModdedModel_0");
+            Assert.Equal(0, menuCopy.GetComponent<ModdedModelExpression>().ActiveIndex);
+            int happy = body.sharedMesh.GetBlendShapeIndex("Mouth_13");
+            Assert.Equal(100f, menuCopy.Find("Body").GetComponent<SkinnedMeshRenderer>().GetBlendShapeWeight(happy), 1);
+        }
+
+        [Fact]
         public void SlotRulesAnswerForBadSlotsAndMissingColorEntries()
         {
             TestGame.Start();
@@ -271,8 +310,17 @@ namespace UmamusumeSemiBots.Tests
             Assert.Same(clone.gameObject, Mod(game).currentModelInstance);
 
             Do(game, "click UmaTile_SilenceSuzuka");
-            Assert.NotNull(Mod(game).currentModelInstance.transform.Find("Body").GetComponent<DynEmissionStepper>());
+            var suzuka = Mod(game).currentModelInstance.transform.Find("Body");
+            Assert.NotNull(suzuka.GetComponent<DynEmissionStepper>());
             Assert.NotNull(game.MenuAvatar.transform.Find("ModdedModel_3/Body").GetComponent<DynEmissionStepper>());
+
+            // The emission texture steps its offset every 3 s.
+            var emission = suzuka.GetComponent<SkinnedMeshRenderer>().materials.First(m => m.name.StartsWith("UmaEmission"));
+            int st = Shader.PropertyToID("_DynEmissionTex_ST");
+            Do(game, "frames 2");
+            Assert.Equal(0f, emission.GetVector(st).z);
+            Do(game, "wait 3.1");
+            Assert.Equal(0.07f, emission.GetVector(st).z, 3);
         }
     }
 }
