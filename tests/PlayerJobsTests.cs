@@ -96,6 +96,12 @@ namespace UmamusumeSemiBots.Tests
             Assert.Equal(0f, IK(anim, AvatarIKGoal.LeftHand));
             Run(game, "hold beam", "frames 10");
             Assert.Equal(1f, IK(anim, AvatarIKGoal.RightHand));
+            // The fingers open, the grab aims from the model's hand and the head looks ahead.
+            Quaternion open = Quaternion.Euler(8f, 22f, -20f), index = anim.GetBoneTransform(HumanBodyBones.RightIndexProximal).localRotation;
+            Assert.True(Mathf.Abs(open.x - index.x) + Mathf.Abs(open.y - index.y) + Mathf.Abs(open.z - index.z) + Mathf.Abs(open.w - index.w) < 1e-3f);
+            Assert.Same(anim.GetBoneTransform(HumanBodyBones.RightHand), visuals.GetComponent<PlayerAvatarRightArm>().grabberAimTarget);
+            Assert.Equal(1f, anim.LookAtWeight);
+            Assert.True(Vector3.Distance(anim.LookAtPosition, head.position + visuals.headUpTransform.forward * 2f) < 0.05f);
 
             // The remote player's eyes turn toward its active look target (right and up).
             var face = Part(game.RemotePlayer, "Body").GetComponent<SkinnedMeshRenderer>();
