@@ -425,14 +425,14 @@ public class SmolSpectateAnimator : MonoBehaviour
     /// </summary>
     public void Reset()
     {
-        // Ragdoll bodies are left in place here; only a later spectate or idle switch removes
-        // them.
         _ragdollActivated = false;
         _spectateActivated = false;
         _idleActivated = false;
         _wasCharging = false;
         _fallbackTimer = -1f;
         CancelFreezeCoroutine();
+        // Ragdoll bodies are removed here too, so a later ragdoll starts on bare bones.
+        TearDownRagdoll();
         if ((Object)animator != (Object)null)
         {
             animator.speed = 1f;
@@ -468,6 +468,7 @@ namespace UmamusumeSemiBots
         private static readonly float[] OffsetSteps = { 0f, 0.07f, 0.14f, 0.21f };
 
         private Material _mat;
+        private Material[] _mats;
         private int _stepIndex = 0;
 
         private void Start()
@@ -477,7 +478,7 @@ namespace UmamusumeSemiBots
             if (smr == null) { enabled = false; return; }
 
             // Find material by name prefix (instances carry a suffix)
-            Material[] mats = smr.materials; // instanced copies - doesn't modify shared material
+            Material[] mats = _mats = smr.materials; // instanced copies - doesn't modify shared material
             for (int i = 0; i < mats.Length; i++)
             {
                 if (mats[i] != null && mats[i].name.StartsWith(TargetMaterialName))
@@ -522,9 +523,11 @@ namespace UmamusumeSemiBots
 
         private void OnDestroy()
         {
-            // Materials from .materials are instances this component owns, so it destroys its own
-            // copy.
-            if (_mat != null) Destroy(_mat); // material was instantiated via .materials
+            // Materials from .materials are instances this component owns, so it destroys every
+            // copy it made, the stepped one among them.
+            if (_mats != null)
+                foreach (var m in _mats)
+                    if (m != null) Destroy(m);
         }
     }
 }

@@ -9,6 +9,7 @@ namespace UmamusumeSemiBots
 
         private BoxCollider _col;
         private LineRenderer _line;
+        private Material _lineMaterial;
 
         private void Awake()
         {
@@ -25,7 +26,7 @@ namespace UmamusumeSemiBots
             _line.startWidth = 0.02f;
             _line.endWidth = 0.02f;
             _line.positionCount = 16;
-            _line.material = new Material(Shader.Find("Sprites/Default"));
+            _line.material = _lineMaterial = new Material(Shader.Find("Sprites/Default"));
             _line.startColor = VisualizerColor;
             _line.endColor = VisualizerColor;
             _line.shadowCastingMode = ShadowCastingMode.Off;
@@ -60,6 +61,12 @@ namespace UmamusumeSemiBots
 
             _line.positionCount = points.Length;
             _line.SetPositions(points);
+        }
+
+        private void OnDestroy()
+        {
+            // The line's material was made for this component alone.
+            if (_lineMaterial != null) Destroy(_lineMaterial);
         }
     }
 }

@@ -218,8 +218,9 @@ namespace UmamusumeSemiBots
                     if (!_reservedIndices.Contains(kv.Key))
                         _bodyMesh.SetBlendShapeWeight(kv.Key, 0f);
 
-                // Blink indices are reserved, so the loop above skips them and they are zeroed
-                // here explicitly.
+                // Talking and blink indices are reserved, so the loop above skips them and they
+                // are zeroed here explicitly.
+                if (_talkingBsIndex >= 0) _bodyMesh.SetBlendShapeWeight(_talkingBsIndex, 0f);
                 if (_blinkBsIndexLeft >= 0) _bodyMesh.SetBlendShapeWeight(_blinkBsIndexLeft, 0f);
                 if (_blinkBsIndexRight >= 0) _bodyMesh.SetBlendShapeWeight(_blinkBsIndexRight, 0f);
             }
@@ -247,6 +248,9 @@ namespace UmamusumeSemiBots
             int count = mesh.blendShapeCount;
             _targetWeights = new float[count];
             _allIndices = new int[count];
+            // A second Initialize drops the entries of the previous mesh.
+            _blendShapeMap.Clear();
+            _currentWeights.Clear();
 
             for (int i = 0; i < count; i++)
             {

@@ -771,9 +771,9 @@ namespace UmamusumeSemiBots
                     _cachedWristBone.rotation = Quaternion.Slerp(_cachedWristBone.rotation, targetRot, _fingerOpenWeight);
                 }
 
-                // This return also skips the left-hand pose below, so the full-size left fingers
-                // are posed only while the right finger weight is above zero.
-                if (_fingerOpenWeight <= 0f) return;
+                // At a right finger weight of zero the loop below leaves the right fingers as they
+                // are, so the left-hand pose after it still runs while the left weight is above zero.
+                if (_fingerOpenWeight <= 0f && _leftFingerOpenWeight <= 0f) return;
 
                 for (int i = 0; i < _cachedFingerBones.Length; i++)
                 {
@@ -857,8 +857,8 @@ namespace UmamusumeSemiBots
                              && _mapActiveField != null
                              && (bool)_mapActiveField.GetValue(mapTool);
 
-            // An active map tool takes priority over the grab beam. With neither in use, the right
-            // hand is released.
+            // An active map tool takes priority over the grab beam. With neither in use, or with
+            // the beam but no proxy from Initialize, the right hand is released.
             if (mapActive)
             {
                 Transform mapPoint = isLocalPlayer ? mapTool.FollowTransform : mapTool.FollowTransformClient;
@@ -931,7 +931,7 @@ namespace UmamusumeSemiBots
                     _rightElbowHint.position = elbow + transform.right * 0.5f + transform.forward * -0.2f;
                 }
             }
-            else if (beam != null && beam.lineRenderer != null && beam.lineRenderer.enabled)
+            else if (beam != null && beam.lineRenderer != null && beam.lineRenderer.enabled && _rightIKProxy != null)
             {
                 if (isSmol)
                 {
@@ -1008,6 +1008,13 @@ namespace UmamusumeSemiBots
             }
 
             float rightTarget = _rightIKTarget != null ? 1f : 0f;
+            if (_rightIKTarget != null && _rightWeight <= 0f)
+            {
+                // A hand that engages from zero weight, the first time or after a release, snaps
+                // its smoothed pose to the target so that smoothing starts from it.
+                _rightIKSmoothedPos = _rightIKTarget.position;
+                _rightIKSmoothedRot = _rightIKTarget.rotation;
+            }
             _rightWeight = Mathf.MoveTowards(_rightWeight, rightTarget, WEIGHT_SPEED * Time.deltaTime);
             _animator.SetIKPositionWeight(AvatarIKGoal.RightHand, _rightWeight);
             _animator.SetIKRotationWeight(AvatarIKGoal.RightHand, _rightWeight * 0.8f);
@@ -1019,13 +1026,6 @@ namespace UmamusumeSemiBots
                 _rightIKSmoothedRot = Quaternion.Slerp(_rightIKSmoothedRot, _rightIKTarget.rotation, RIGHT_IK_SMOOTH * Time.deltaTime);
                 _animator.SetIKPosition(AvatarIKGoal.RightHand, _rightIKSmoothedPos);
                 _animator.SetIKRotation(AvatarIKGoal.RightHand, _rightIKSmoothedRot);
-            }
-            else if (_rightIKTarget != null)
-            {
-                // Reached with a target but zero weight only when Time.deltaTime is zero. The
-                // smoothed pose snaps to the target so that later smoothing starts from it.
-                _rightIKSmoothedPos = _rightIKTarget.position;
-                _rightIKSmoothedRot = _rightIKTarget.rotation;
             }
 
             // Each elbow hint follows its hand's weight. The left hint position is set only while

@@ -53,6 +53,7 @@ namespace UmamusumeSemiBots
         public GameObject currentModelInstance;
 
         internal Animator _currentModelAnimator;
+        Material _smolShadowMaterial;
 
         /// <summary>
         /// This default is replaced by the prefab's Smol local position when a model spawns.
@@ -117,6 +118,7 @@ namespace UmamusumeSemiBots
         public void OnDestroy()
         {
             _currentModelAnimator = null;
+            if (_smolShadowMaterial != null) Destroy(_smolShadowMaterial);
         }
 
         public void ClearMenuModel()
@@ -654,6 +656,7 @@ namespace UmamusumeSemiBots
                 // Deactivate BEFORE Destroy so nothing can read stale transforms this frame
                 currentModelInstance.SetActive(false);
                 Destroy(currentModelInstance);
+                if (_smolShadowMaterial != null) Destroy(_smolShadowMaterial);
                 currentModelInstance = null;
                 _cachedModelRenderers = null;
             }
@@ -673,6 +676,8 @@ namespace UmamusumeSemiBots
                 if (prefab == null)
                 {
                     UnityEngine.Debug.LogError($"Failed to load prefab for model {modelID}");
+                    // The vanilla avatar comes back, and the same model can be chosen again.
+                    ModdedSetModelRPC(-1);
                     return;
                 }
 
@@ -925,8 +930,8 @@ namespace UmamusumeSemiBots
                 if (smolModel4 != null)
                 {
                     // One black Standard material is shared by every shadow-caster clone of this
-                    // smol model.
-                    Material shadowMat = new Material(Shader.Find("Standard"));
+                    // smol model; it is destroyed with the clone.
+                    Material shadowMat = _smolShadowMaterial = new Material(Shader.Find("Standard"));
                     shadowMat.color = Color.black;
 
                     foreach (var originalRend in smolModel4.GetComponentsInChildren<SkinnedMeshRenderer>(true))
@@ -1047,11 +1052,14 @@ namespace UmamusumeSemiBots
             else
             {
                 // Clearing the model resets the IDs, the renderers and the remembered expression,
-                // and gives the visuals back their vanilla mesh and animator.
+                // and gives the visuals back their vanilla mesh and animator. Update then takes the
+                // vanilla animator and its own avatar again.
                 currentModelID = -1;
                 currentFlatModelID = -1;
                 _cachedModelRenderers = null;
                 _lastExpressionIndex = -1;
+                _currentModelAnimator = null;
+                originalAvatar = null;
 
                 if (visuals.meshParent != null)
                 {

@@ -29,6 +29,7 @@ public class ModdedSmolExpression : MonoBehaviour {
     private Material _matMouth;
     public ModdedModelExpression modelExpression;
     private Material _matBlink;
+    private Material[] _instancedMats;
     public Vector2 defaultBlinkOffset = new(0f, -0.25f);
     float _lastBlinkWeight = -1f; // 마지막 적용 시 weight 저장 (변하지 않을 시 업데이트 생략)
 
@@ -41,7 +42,7 @@ public class ModdedSmolExpression : MonoBehaviour {
         
         // Reading materials gives this renderer its own material instances, so offset changes
         // never reach other avatars sharing the asset.
-        var mats = meshRenderer.materials;
+        var mats = _instancedMats = meshRenderer.materials;
         // Index 0: Real model, 1: Eyes, 2: Eyebrows, 3: Mouth
         if (mats.Length > 3)
         {
@@ -96,6 +97,14 @@ public class ModdedSmolExpression : MonoBehaviour {
         }
         
         ApplyBlinkOffset();
+    }
+
+    private void OnDestroy()
+    {
+        // The instances read from materials belong to this component, so they go with it.
+        if (_instancedMats != null)
+            foreach (var m in _instancedMats)
+                if (m != null) Destroy(m);
     }
 
     public void ReceiveExpression(int index, BlendShapeExpression[] expressions)

@@ -369,6 +369,7 @@ namespace UmamusumeSemiBots
         internal MenuPageCosmetics pageRef;
 
         UnityEngine.UI.Image _img;
+        Sprite _thumbnailSprite;
         static readonly Color HoverBorderColor = new Color(0.3f, 0.6f, 1f, 0.6f);
         static readonly Color SelectedBorderColor = new Color(0.0157f, 0.2863f, 0.7451f, 1f);
 
@@ -384,6 +385,11 @@ namespace UmamusumeSemiBots
         void OnDisable()
         {
             _hovered = false;
+        }
+
+        void OnDestroy()
+        {
+            if (_thumbnailSprite != null) Destroy(_thumbnailSprite);
         }
 
         internal void SetHovered(bool hovered)
@@ -409,8 +415,10 @@ namespace UmamusumeSemiBots
             var tex = CustomModelSwapMod.Thumbnails[modelID];
             tex.filterMode = FilterMode.Bilinear;
             // Sprite.Create builds a new sprite on every call, pivoted at the centre with 100
-            // pixels per unit. A 256-pixel texture is therefore 2.56 units wide.
-            _img.sprite = Sprite.Create(tex,
+            // pixels per unit. A 256-pixel texture is therefore 2.56 units wide. The previous
+            // one is destroyed, and the last one goes with the tile.
+            if (_thumbnailSprite != null) Destroy(_thumbnailSprite);
+            _img.sprite = _thumbnailSprite = Sprite.Create(tex,
                 new Rect(0, 0, tex.width, tex.height),
                 new Vector2(0.5f, 0.5f), 100f);
             _img.color = Color.white;

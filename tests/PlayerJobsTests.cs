@@ -91,7 +91,11 @@ namespace UmamusumeSemiBots.Tests
             Assert.True(Vector3.Distance(anim.GetIKPosition(AvatarIKGoal.LeftHand), flashlight.FollowTransformLocal.position) < 0.06f);
             Assert.Equal(0f, IK(anim, AvatarIKGoal.RightHand));
 
-            Run(game, "hold maptool", "frames 10");
+            // The right hand starts at its target, not on a sweep in from the model's origin.
+            Run(game, "hold maptool", "frames 1");
+            var rightProxy = Part(game.LocalPlayer, "RightHandIKProxy");
+            Assert.True(Vector3.Distance(anim.GetIKPosition(AvatarIKGoal.RightHand), rightProxy.position) < 1e-3f);
+            Run(game, "frames 9");
             Assert.Equal(1f, IK(anim, AvatarIKGoal.RightHand));
             Assert.Equal(0f, IK(anim, AvatarIKGoal.LeftHand));
             Run(game, "hold beam", "frames 10");
@@ -109,6 +113,11 @@ namespace UmamusumeSemiBots.Tests
             Run(game, "look on", "frames 10");
             Assert.True(Shape(face, "Eye_20_L") > 30f);
             Assert.True(Shape(face, "Eye_21_L") > 30f);
+
+            // A model with a generic rig gets no IK helpers, and the visible beam leaves its hand alone.
+            CustomModelSwapMod.GetPrefabFlat(3).GetComponent<Animator>().avatar = new Avatar("Generic", false);
+            Wear(game, 1);
+            Assert.DoesNotContain("Exception", Run(game, "hold beam", "frames 2"));
         }
 
         [Fact]
