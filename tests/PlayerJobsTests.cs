@@ -115,9 +115,19 @@ namespace UmamusumeSemiBots.Tests
             Assert.True(Shape(face, "Eye_21_L") > 30f);
 
             // A model with a generic rig gets no IK helpers, and the visible beam leaves its hand alone.
-            CustomModelSwapMod.GetPrefabFlat(3).GetComponent<Animator>().avatar = new Avatar("Generic", false);
-            Wear(game, 1);
-            Assert.DoesNotContain("Exception", Run(game, "hold beam", "frames 2"));
+            // The prefab outlives this game, so its humanoid avatar is put back afterwards.
+            var prefabAnimator = CustomModelSwapMod.GetPrefabFlat(3).GetComponent<Animator>();
+            var humanoid = prefabAnimator.avatar;
+            prefabAnimator.avatar = new Avatar("Generic", false);
+            try
+            {
+                Wear(game, 1);
+                Assert.DoesNotContain("Exception", Run(game, "hold beam", "frames 2"));
+            }
+            finally
+            {
+                prefabAnimator.avatar = humanoid;
+            }
         }
 
         [Fact]
