@@ -155,18 +155,18 @@ namespace UmamusumeSemiBots
                   return false; // just destroyed
 
                 // Targets without a MenuSelectableElement are ignored and no box is moved.
-                var comp = rectTransform.GetComponent<MenuSelectableElement>();
-                if (comp == null)
+                var element = rectTransform.GetComponent<MenuSelectableElement>();
+                if (element == null)
                     return false;
 
                 // Reimplementation of the native MenuSelectionBoxTargetSet with
                 // every potentially-destroyed dereference guarded.
-                var boxTrav = HarmonyLib.Traverse.Create(comp);
+                var elementTrav = HarmonyLib.Traverse.Create(element);
                 MenuSelectionBox box = HarmonyLib.Traverse.Create(parentPage)
                     .Field("selectionBox").GetValue<MenuSelectionBox>();
-                bool isInScrollBox = boxTrav.Field("isInScrollBox").GetValue<bool>();
-                MenuScrollBox scrollBox = boxTrav.Field("menuScrollBox").GetValue<MenuScrollBox>();
-                MenuElementCosmeticCategoryScroll catScroll = boxTrav.Field("categoryScroll").GetValue<MenuElementCosmeticCategoryScroll>();
+                bool isInScrollBox = elementTrav.Field("isInScrollBox").GetValue<bool>();
+                MenuScrollBox scrollBox = elementTrav.Field("menuScrollBox").GetValue<MenuScrollBox>();
+                MenuElementCosmeticCategoryScroll catScroll = elementTrav.Field("categoryScroll").GetValue<MenuElementCosmeticCategoryScroll>();
 
                 bool isCat = false;
                 // isCat is true for both kinds of scroll container, not only the category scroll.
@@ -200,38 +200,38 @@ namespace UmamusumeSemiBots
                 // Corners are converted into the box's parent space so the centre and size match
                 // the box's local coordinates. The page's own RectTransform is used only when the
                 // box has no RectTransform parent.
-                var childRect = boxRect.parent as RectTransform;
-                if (childRect == null)
-                    childRect = parentPage.GetComponent<RectTransform>();
-                if (childRect == null)
+                var boxParentRect = boxRect.parent as RectTransform;
+                if (boxParentRect == null)
+                    boxParentRect = parentPage.GetComponent<RectTransform>();
+                if (boxParentRect == null)
                     return false;
 
                 // GetWorldCorners fills the array clockwise from bottom-left, so [0] is
                 // bottom-left and [2] is top-right once both are converted into the space of the
                 // box's parent. For corners (10,20) and (110,60) the target centre is (60,40) and
                 // the size is (100,40), before customOffset is added.
-                Vector3[] array = new Vector3[4];
-                rectTransform.GetWorldCorners(array);
+                Vector3[] corners = new Vector3[4];
+                rectTransform.GetWorldCorners(corners);
                 for (int j = 0; j < 4; j++)
                 {
-                    array[j] = childRect.InverseTransformPoint(array[j]);
+                    corners[j] = boxParentRect.InverseTransformPoint(corners[j]);
                 }
-                float num = array[0].x;
-                float num2 = array[2].x;
-                float num3 = array[0].y;
-                float num4 = array[2].y;
-                Vector3 vector = new Vector3((num + num2) * 0.5f, (num3 + num4) * 0.5f, 0f);
-                Vector3 sizeDelta = new Vector3(num2 - num, num4 - num3, 0f);
-                vector += (Vector3)customOffset;
+                float left = corners[0].x;
+                float right = corners[2].x;
+                float bottom = corners[0].y;
+                float top = corners[2].y;
+                Vector3 center = new Vector3((left + right) * 0.5f, (bottom + top) * 0.5f, 0f);
+                Vector3 sizeDelta = new Vector3(right - left, top - bottom, 0f);
+                center += (Vector3)customOffset;
                 // The element's own parentPage field takes precedence over the argument. The
                 // argument is used only when that field is unset or destroyed.
-                MenuPage parentPageComp = boxTrav.Field("parentPage").GetValue<MenuPage>();
+                MenuPage parentPageComp = elementTrav.Field("parentPage").GetValue<MenuPage>();
                 if (parentPageComp == null)
                     parentPageComp = parentPage;
 
                 var boxColor = rectTransform.GetComponentInParent<MenuSelectionBoxColor>();
                 box.MenuSelectionBoxSetTarget(
-                    vector, sizeDelta, parentPageComp, isCat,
+                    center, sizeDelta, parentPageComp, isCat,
                     scrollBox, catScroll, customScale, boxColor);
                 return false;
             }
@@ -272,11 +272,11 @@ namespace UmamusumeSemiBots
             // Reset Umas tab state, so we know we're no longer on it
             UmasTabState.IsUmasTabActive = false;
 
-            var page2 = __instance.GetComponentInParent<MenuPageCosmetics>();
-            if (page2 != null)
+            var cosmeticsPage = __instance.GetComponentInParent<MenuPageCosmetics>();
+            if (cosmeticsPage != null)
             {
                 // Restore the page to its normal tab and the first category
-                page2.selectedTab = MenuPageCosmetics.CosmeticPageTab.Normal;
+                cosmeticsPage.selectedTab = MenuPageCosmetics.CosmeticPageTab.Normal;
                 // The first non-null category asset becomes the selected category. With no assets,
                 // selectedCategory is set to null.
                 var hatsCategory = MetaManager.instance.CosmeticCategoryAssets
@@ -284,11 +284,11 @@ namespace UmamusumeSemiBots
                 // If the selectedCategory field is not found, ?. skips the assignment silently.
                 typeof(MenuPageCosmetics).GetField("selectedCategory",
                     System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                    ?.SetValue(page2, hatsCategory);
+                    ?.SetValue(cosmeticsPage, hatsCategory);
 
                 // The outfit arrows are hidden, not destroyed
-                var leftArrow = page2.transform.Find("UmaOutfitArrow_Left");
-                var rightArrow = page2.transform.Find("UmaOutfitArrow_Right");
+                var leftArrow = cosmeticsPage.transform.Find("UmaOutfitArrow_Left");
+                var rightArrow = cosmeticsPage.transform.Find("UmaOutfitArrow_Right");
                 leftArrow?.gameObject.SetActive(false);
                 rightArrow?.gameObject.SetActive(false);
             }
@@ -531,25 +531,24 @@ namespace UmamusumeSemiBots
             __instance.StartCoroutine(ApplyModelNameNextFrame(__instance));
         }
 
-        private static System.Collections.IEnumerator ApplyModelNameNextFrame(MenuPageEsc __instance)
+        private static System.Collections.IEnumerator ApplyModelNameNextFrame(MenuPageEsc page)
         {
             // Waits one frame after Start before reading the Header child. The coroutine stops if
             // the page is disabled or destroyed before then.
             yield return null;
 
-            var inst = __instance;
-            var stock = inst.transform.Find("Header");
+            var stock = page.transform.Find("Header");
             if (stock == null)
                 yield break;
 
             // Replace any model name header left from an earlier run.
-            var existing = inst.transform.Find("ModelNameHeader");
+            var existing = page.transform.Find("ModelNameHeader");
             if (existing != null)
                 UnityEngine.Object.Destroy(existing.gameObject);
 
             int liveID = ModdedModelPlayerAvatar.LocalModelID;
 
-            var header = UnityEngine.Object.Instantiate(stock.gameObject, inst.transform);
+            var header = UnityEngine.Object.Instantiate(stock.gameObject, page.transform);
             header.name = "ModelNameHeader";
             header.transform.localPosition = new Vector3(506, 79, 0);
 
@@ -574,10 +573,9 @@ namespace UmamusumeSemiBots
 
             // Growth rate strip for the current model, looked up by its model name.
             if (CustomModelSwapMod.GrowthRatesEnabled.Value) {
-                int slotID = liveID;
                 // A negative LocalModelID means no custom model, so no name lookup and no growth
                 // strip. Otherwise the slot is converted to its flat index into ModelNames.
-                int modelID = slotID >= 0 ? CustomModelSwapMod.SlotToFlatIndex(slotID) : -1;
+                int modelID = liveID >= 0 ? CustomModelSwapMod.SlotToFlatIndex(liveID) : -1;
                 if (modelID >= 0 && modelID < CustomModelSwapMod.ModelNames.Count)
                 {
                     // A null model name becomes an empty key, because Dictionary.TryGetValue
@@ -596,7 +594,7 @@ namespace UmamusumeSemiBots
                         hLayout.childAlignment = TextAnchor.MiddleCenter;
                         hLayout.childForceExpandWidth = false;
                         hLayout.childForceExpandHeight = false;
-                        var fontSource = __instance.GetComponentInChildren<TextMeshProUGUI>(true);
+                        var fontSource = page.GetComponentInChildren<TextMeshProUGUI>(true);
 
                         string[] iconNames = { "icon_speed", "icon_stamina", "icon_power", "icon_guts", "icon_wits" };
                         // Values must stay in the same order as iconNames so each number sits
@@ -683,9 +681,9 @@ namespace UmamusumeSemiBots
         {
             try
             {
-                var go = root.Find(path);
-                if (go == null) return;
-                var tmp = go.GetComponentInChildren<TMPro.TextMeshProUGUI>();
+                var target = root.Find(path);
+                if (target == null) return;
+                var tmp = target.GetComponentInChildren<TMPro.TextMeshProUGUI>();
                 if (tmp != null) tmp.text = text;
             }
             catch (System.Exception e) { UnityEngine.Debug.LogWarning($"[UmaSemiBots] Text({path}): {e.Message}"); }
@@ -694,9 +692,9 @@ namespace UmamusumeSemiBots
         {
             try
             {
-                var go = root.Find(path);
-                if (go == null) return;
-                var tmp = go.GetComponentInChildren<TMPro.TextMeshProUGUI>();
+                var target = root.Find(path);
+                if (target == null) return;
+                var tmp = target.GetComponentInChildren<TMPro.TextMeshProUGUI>();
                 if (tmp != null) tmp.fontSize = fontSize;
             }
             catch (System.Exception e) { UnityEngine.Debug.LogWarning($"[UmaSemiBots] Size({path}): {e.Message}"); }
@@ -705,9 +703,9 @@ namespace UmamusumeSemiBots
         {
             try
             {
-                var go = root.Find(path);
-                if (go == null) return;
-                var rt = go.GetComponent<UnityEngine.RectTransform>();
+                var target = root.Find(path);
+                if (target == null) return;
+                var rt = target.GetComponent<UnityEngine.RectTransform>();
                 if (rt != null) rt.sizeDelta = delta;
             }
             catch (System.Exception e) { UnityEngine.Debug.LogWarning($"[UmaSemiBots] Delta({path}): {e.Message}"); }
@@ -716,9 +714,9 @@ namespace UmamusumeSemiBots
         {
             try
             {
-                var go = root.Find(path);
-                if (go == null) return;
-                var rt = go.GetComponent<UnityEngine.RectTransform>();
+                var target = root.Find(path);
+                if (target == null) return;
+                var rt = target.GetComponent<UnityEngine.RectTransform>();
                 if (rt != null) rt.anchoredPosition = pos;
             }
             catch (System.Exception e) { UnityEngine.Debug.LogWarning($"[UmaSemiBots] Anchor({path}): {e.Message}"); }
