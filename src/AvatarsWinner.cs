@@ -56,14 +56,14 @@ public class SmolSpectateAnimator : MonoBehaviour
         _chargeMaxField = dhTraverse.Field<float>("spectatedJumpChargeAmountMax");
         _originalLocalPosition = gameObject.transform.localPosition;
 
-        base.enabled = true;
+        enabled = true;
     }
 
     private void Update()
     {
-        // The cast to Object uses Unity's null check, so a destroyed death head also counts as
-        // null and the component does nothing.
-        if ((Object)deathHead == (Object)null) return;
+        // Unity's null check counts a destroyed death head as null too, so the component then
+        // does nothing.
+        if (deathHead == null) return;
 
         // Fallback: if no mode was activated within the delay, idle or ragdoll.
         if (_fallbackTimer > 0f) {
@@ -84,7 +84,7 @@ public class SmolSpectateAnimator : MonoBehaviour
         // Only spectate mode feeds the Animator from the death head; idle and ragdoll leave it
         // alone.
         if (!_spectateActivated || _ragdollActivated) return;
-        if ((Object)animator == (Object)null) return;
+        if (animator == null) return;
 
         bool charging = _chargingField.Value;
         float chargeAmt = _chargeAmtField.Value;
@@ -125,7 +125,7 @@ public class SmolSpectateAnimator : MonoBehaviour
         // during this call.
         TearDownRagdoll();
 
-        if ((Object)animator != (Object)null)
+        if (animator != null)
         {
             // This undoes the speed of 0 set by FreezeAfterSpecialIdle.
             animator.speed = 1f;
@@ -149,7 +149,7 @@ public class SmolSpectateAnimator : MonoBehaviour
         CancelFreezeCoroutine();
         TearDownRagdoll();
 
-        if ((Object)animator == (Object)null) return;
+        if (animator == null) return;
 
         animator.speed = 1f;
         animator.runtimeAnimatorController =
@@ -183,7 +183,7 @@ public class SmolSpectateAnimator : MonoBehaviour
         // This gives the Animator two updates to apply the Play request before its state is read.
         yield return null;
         yield return null;
-        if ((Object)animator == (Object)null) yield break;
+        if (animator == null) yield break;
 
         // If SpecialIdle is never entered within 3 seconds, whatever state is current gets frozen
         // once its remaining length has passed.
@@ -200,7 +200,7 @@ public class SmolSpectateAnimator : MonoBehaviour
             yield return null;
         }
 
-        if ((Object)animator == (Object)null) yield break;
+        if (animator == null) yield break;
 
         var stateInfo = animator.GetCurrentAnimatorStateInfo(0);
         // Example: a 2 s clip at normalizedTime 0.25 leaves 1.5 s. On a looped clip past 1.0 the
@@ -208,7 +208,7 @@ public class SmolSpectateAnimator : MonoBehaviour
         float remaining = stateInfo.length * (1f - stateInfo.normalizedTime);
         yield return new UnityEngine.WaitForSeconds(Mathf.Max(0f, remaining));
 
-        if ((Object)animator != (Object)null)
+        if (animator != null)
             animator.speed = 0f;
         // Cleared so CancelFreezeCoroutine does not try to stop a coroutine that has finished.
         _freezeCoroutine = null;
@@ -252,7 +252,7 @@ public class SmolSpectateAnimator : MonoBehaviour
         _idleActivated = false;
         CancelFreezeCoroutine();
 
-        if ((Object)animator != (Object)null)
+        if (animator != null)
         {
             animator.speed = 1f;
             // Disabled so the Animator stops writing bone transforms that physics now drives.
@@ -433,7 +433,7 @@ public class SmolSpectateAnimator : MonoBehaviour
         CancelFreezeCoroutine();
         // Ragdoll bodies are removed here too, so a later ragdoll starts on bare bones.
         TearDownRagdoll();
-        if ((Object)animator != (Object)null)
+        if (animator != null)
         {
             animator.speed = 1f;
             animator.runtimeAnimatorController = null;

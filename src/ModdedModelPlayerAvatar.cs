@@ -336,7 +336,7 @@ namespace UmamusumeSemiBots
                 avatar.photonView.RPC(
                     nameof(ModdedSetModelRPC),
                     RpcTarget.Others,
-                    (int)currentModelID
+                    currentModelID
                 );
         }
 
@@ -571,7 +571,7 @@ namespace UmamusumeSemiBots
                 PlayerAvatar.instance.photonView.RPC(
                     "ModdedSetModelRPC",
                     RpcTarget.All,
-                    (int)flatIndex);
+                    flatIndex);
 
             // The choice is saved in both single player and multiplayer.
             CustomModelSwapMod.SaveSelectedModel(flatIndex);
@@ -1329,7 +1329,7 @@ namespace UmamusumeSemiBots
             // A menu visual without a player falls back to the local player's avatar for
             // expressions.
             var menuAvatarRef = menuVisual.playerAvatar
-                                ?? (PlayerAvatar.instance ?? null);
+                                ?? PlayerAvatar.instance;
             SetupExpressions(expressionComp, menuAvatarRef);
             expressionComp.Initialize(modelIK.GetBodyMesh());
             expressionComp.ReserveBlendShapeIndices(modelIK.GetEyeIndices());
