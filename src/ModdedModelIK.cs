@@ -480,8 +480,7 @@ namespace UmamusumeSemiBots
         private static string GetModelDisplayName(int modelID)
         {
             if (modelID < 0 || modelID >= CustomModelSwapMod.ModelNames.Count) return "";
-            var name = CustomModelSwapMod.ModelNames.ElementAtOrDefault(modelID) ?? "";
-            return name;
+            return CustomModelSwapMod.ModelNames.ElementAtOrDefault(modelID) ?? "";
         }
 
         /// <summary>

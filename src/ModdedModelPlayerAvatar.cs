@@ -798,11 +798,9 @@ namespace UmamusumeSemiBots
 
                         if (CameraCrouchPosition.instance != null)
                         {
-                            string infoFileName = baseFileName;
-
                             // Per-model crouch offset, keyed by the model file name without its
                             // extension; otherwise crouchCameraOffset is used.
-                            float crouchOffset = UmaModelCrouchData.CrouchOffsets.TryGetValue(infoFileName, out float o)
+                            float crouchOffset = UmaModelCrouchData.CrouchOffsets.TryGetValue(baseFileName, out float o)
                                 ? o : crouchCameraOffset;
 
                             float worldEyeY = eyeY - avatar.transform.position.y;
@@ -884,17 +882,16 @@ namespace UmamusumeSemiBots
                     }
                 }
 
-                Transform smol2 = currentModelInstance.transform.Find("Smol");
-                Transform body2 = currentModelInstance.transform.Find("Body");
+                Transform body = currentModelInstance.transform.Find("Body");
 
                 // Final smol/body visibility for every player, local or remote.
-                if (smol2 != null) smol2.gameObject.SetActive(isSmol);
-                if (body2 != null) body2.gameObject.SetActive(!isSmol);
+                if (smol != null) smol.gameObject.SetActive(isSmol);
+                if (body != null) body.gameObject.SetActive(!isSmol);
 
-                if (CustomModelSwapMod.NeedsDynEmission(flatIndex) && body2 != null)
+                if (CustomModelSwapMod.NeedsDynEmission(flatIndex) && body != null)
                 {
-                    if (body2.GetComponent<DynEmissionStepper>() == null)
-                        body2.gameObject.AddComponent<DynEmissionStepper>();
+                    if (body.GetComponent<DynEmissionStepper>() == null)
+                        body.gameObject.AddComponent<DynEmissionStepper>();
                 }
 
                 var expressionComp = currentModelInstance.AddComponent<ModdedModelExpression>();
@@ -909,32 +906,29 @@ namespace UmamusumeSemiBots
                 if (_lastExpressionIndex >= 0)
                     expressionComp.SetExpression(_lastExpressionIndex);
 
-                Transform smolModel2 = currentModelInstance.transform.Find("Smol");
-                if (smolModel2 != null)
+                if (smol != null)
                 {
-                    var smolExprComp = smolModel2.GetComponent<ModdedSmolExpression>();
+                    var smolExprComp = smol.GetComponent<ModdedSmolExpression>();
                     if (smolExprComp != null)
                         smolExprComp.modelExpression = expressionComp;
                 }
 
-                Transform smolModel3 = currentModelInstance.transform.Find("Smol");
-                if (smolModel3 != null && _lastExpressionIndex >= 0)
+                if (smol != null && _lastExpressionIndex >= 0)
                 {
-                    var smolExprComp = smolModel3.GetComponent<ModdedSmolExpression>();
+                    var smolExprComp = smol.GetComponent<ModdedSmolExpression>();
                     if (smolExprComp != null)
                         smolExprComp.ReceiveExpression(
                             expressionComp.ActiveIndex, expressionComp.expressions);
                 }
 
-                Transform smolModel4 = currentModelInstance.transform.Find("Smol");
-                if (smolModel4 != null)
+                if (smol != null)
                 {
                     // One black Standard material is shared by every shadow-caster clone of this
                     // smol model; it is destroyed with the clone.
                     Material shadowMat = _smolShadowMaterial = new Material(Shader.Find("Standard"));
                     shadowMat.color = Color.black;
 
-                    foreach (var originalRend in smolModel4.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+                    foreach (var originalRend in smol.GetComponentsInChildren<SkinnedMeshRenderer>(true))
                     {
                         GameObject clone = GameObject.Instantiate(originalRend.gameObject, originalRend.transform.parent);
                         clone.name = originalRend.gameObject.name + "_ShadowCaster";
@@ -995,9 +989,8 @@ namespace UmamusumeSemiBots
 
                 if (isSmol && animator != null)
                 {
-                    Transform smol3 = currentModelInstance.transform.Find("Smol");
-                    Animator smolAnim = smol3?.GetComponent<Animator>()
-                                        ?? smol3?.GetComponentInChildren<Animator>(true);
+                    Animator smolAnim = smol?.GetComponent<Animator>()
+                                        ?? smol?.GetComponentInChildren<Animator>(true);
 
                     if (smolAnim?.avatar != null)
                     {
@@ -1007,13 +1000,9 @@ namespace UmamusumeSemiBots
                         try { animator.Rebind(); animator.Update(0f); } catch { }
                     }
 
-                    Transform smol4 = currentModelInstance.transform.Find("Smol");
-                    Animator smolAnim2 = smol4?.GetComponent<Animator>()
-                                         ?? smol4?.GetComponentInChildren<Animator>(true);
-
                     // The smol figure is forced into its crouch pose one frame after spawn.
-                    if (smolAnim2 != null)
-                        StartCoroutine(ForceAnimationNextFrame(smolAnim2, "Stand to Crouch"));
+                    if (smolAnim != null)
+                        StartCoroutine(ForceAnimationNextFrame(smolAnim, "Stand to Crouch"));
                 }
 
                 if (!isSmol && animator != null)
@@ -1074,8 +1063,8 @@ namespace UmamusumeSemiBots
             // ---- Spawn smol for MenuPlayerHead --------------------------------------------
             foreach (var tracked in CustomModelSwapMod.MenuPlayerHeadPatch._trackedHeads)
             {
-                var heads = Traverse.Create(tracked).Field("playerAvatar").GetValue<PlayerAvatar>();
-                if (heads == avatar)
+                var headOwner = Traverse.Create(tracked).Field("playerAvatar").GetValue<PlayerAvatar>();
+                if (headOwner == avatar)
                 {
                     CustomModelSwapMod.MenuPlayerHeadPatch.TrySpawnSmol(tracked);
                     break;
@@ -1230,12 +1219,11 @@ namespace UmamusumeSemiBots
             // No menu copy is made without a valid model.
             if (currentModelID < 0 || currentModelID >= CustomModelSwapMod.ModelNames.Count) return;
 
-            int currentModelIDCaptured = currentModelID;
             string modelInstanceName = $"ModdedModel_{currentModelID}";
             Transform existing = menuVisual.transform.Find(modelInstanceName);
 
             // The existing menu copy is reused only when it was built for the same model.
-            if (existing != null && _cachedMenuFlatModelID == currentModelIDCaptured)
+            if (existing != null && _cachedMenuFlatModelID == currentModelID)
             {
                 existing.gameObject.SetActive(true);
                 _cachedMenuModelTransform = existing;
@@ -1274,7 +1262,7 @@ namespace UmamusumeSemiBots
             menuModel.transform.localScale    = Vector3.one;
 
             _cachedMenuModelTransform = menuModel.transform;
-            _cachedMenuFlatModelID = currentModelIDCaptured;
+            _cachedMenuFlatModelID = currentModelID;
             _cachedMenuRenderers = new List<Renderer>(
                 menuModel.GetComponentsInChildren<Renderer>(true));
 

@@ -45,8 +45,7 @@ public class ModdedSmolIK : MonoBehaviour
         {
             if (CameraAim.Instance == null) return;
 
-            var animator = GetComponent<Animator>();
-            var head = animator?.GetBoneTransform(HumanBodyBones.Head);
+            var head = _animator.GetBoneTransform(HumanBodyBones.Head);
             var headPos = head != null ? head.position : transform.position;
             var camFwd = CameraAim.Instance.transform.forward;
             var flatFwd = new Vector3(camFwd.x, 0, camFwd.z).normalized;
