@@ -199,7 +199,7 @@ namespace UmamusumeSemiBots
         private Transform[] _cachedSmolLeftFingerBones;
         private bool _smolFingerBonesInitialized = false;
         private Transform _cachedSmolRightWristBone;
-        private const float SMOL_FINGER_CURL_DAMPING = 0.4f;
+        private const float SMOL_MAP_PROXY_PULL = 0.4f;
         /// <summary>
         /// Read only in Initialize, so it must be set before that call.
         /// </summary>
@@ -865,38 +865,37 @@ namespace UmamusumeSemiBots
                 {
                     if (isSmol)
                     {
-                        var smolObj1 = _animator?.transform.Find("Smol");
-                        Animator smolAnim1 = smolObj1?.GetComponent<Animator>()
-                                          ?? smolObj1?.GetComponentInChildren<Animator>(true);
-                        Transform smolHand = smolAnim1?.isHuman == true
-                            ? smolAnim1.GetBoneTransform(HumanBodyBones.RightHand) : null;
+                        var smolObj = _animator?.transform.Find("Smol");
+                        Animator smolAnim = smolObj?.GetComponent<Animator>()
+                                          ?? smolObj?.GetComponentInChildren<Animator>(true);
+                        Transform smolHand = smolAnim?.isHuman == true
+                            ? smolAnim.GetBoneTransform(HumanBodyBones.RightHand) : null;
                         if (smolHand != null)
                         {
-                            Transform upperArm1 = smolAnim1.GetBoneTransform(HumanBodyBones.RightUpperArm);
-                            Vector3 targetPos1 = mapPoint.position;
-                            if (upperArm1 != null)
+                            Transform upperArm = smolAnim.GetBoneTransform(HumanBodyBones.RightUpperArm);
+                            Vector3 targetPos = mapPoint.position;
+                            if (upperArm != null)
                             {
                                 // Keeps the target within 0.3 of the Smol shoulder. Example: a
                                 // target 0.5 away is moved to 0.3 along the same direction. The
                                 // offset added afterwards is not clamped, so the final point can
                                 // end up about 0.44 away.
-                                float maxDist1 = 0.3f;
-                                Vector3 toTarget1 = targetPos1 - upperArm1.position;
-                                if (toTarget1.magnitude > maxDist1)
-                                    targetPos1 = upperArm1.position + toTarget1.normalized * maxDist1;
+                                float maxDist = 0.3f;
+                                Vector3 toTarget = targetPos - upperArm.position;
+                                if (toTarget.magnitude > maxDist)
+                                    targetPos = upperArm.position + toTarget.normalized * maxDist;
                             }
-                            targetPos1 += transform.right * 0.12f + transform.forward * 0.08f;
-                            _rightIKProxy.position = targetPos1;
+                            targetPos += transform.right * 0.12f + transform.forward * 0.08f;
+                            _rightIKProxy.position = targetPos;
                             _rightIKProxy.rotation = mapPoint.rotation;
                         }
                         else
                         {
-                            // Without a Smol hand, the proxy is moved 40% of the way from the map
-                            // point toward the body root. SMOL_FINGER_CURL_DAMPING is used here
-                            // only as that fraction. Example: a map point 1 m from the root puts
-                            // the proxy 0.6 m from it.
+                            // Without a Smol hand, the proxy is moved SMOL_MAP_PROXY_PULL (40%) of
+                            // the way from the map point toward the body root. Example: a map
+                            // point 1 m from the root puts the proxy 0.6 m from it.
                             _rightIKProxy.position = mapPoint.position
-                                                   + (transform.position - mapPoint.position) * SMOL_FINGER_CURL_DAMPING;
+                                                   + (transform.position - mapPoint.position) * SMOL_MAP_PROXY_PULL;
                             _rightIKProxy.rotation = mapPoint.rotation;
                         }
                         _rightIKTarget  = _rightIKProxy;
@@ -934,21 +933,21 @@ namespace UmamusumeSemiBots
             {
                 if (isSmol)
                 {
-                    var smolObj2 = _animator?.transform.Find("Smol");
-                    Animator smolAnim2 = smolObj2?.GetComponent<Animator>()
-                                      ?? smolObj2?.GetComponentInChildren<Animator>(true);
-                    Transform smolUpperArm = smolAnim2?.isHuman == true
-                        ? smolAnim2.GetBoneTransform(HumanBodyBones.RightUpperArm) : null;
-                    Vector3 targetPos2 = beam.PhysGrabPointPuller.position;
+                    var smolObj = _animator?.transform.Find("Smol");
+                    Animator smolAnim = smolObj?.GetComponent<Animator>()
+                                      ?? smolObj?.GetComponentInChildren<Animator>(true);
+                    Transform smolUpperArm = smolAnim?.isHuman == true
+                        ? smolAnim.GetBoneTransform(HumanBodyBones.RightUpperArm) : null;
+                    Vector3 targetPos = beam.PhysGrabPointPuller.position;
                     if (smolUpperArm != null)
                     {
-                        float maxDist2 = 0.3f;
-                        Vector3 toTarget2 = targetPos2 - smolUpperArm.position;
-                        if (toTarget2.magnitude > maxDist2)
-                            targetPos2 = smolUpperArm.position + toTarget2.normalized * maxDist2;
+                        float maxDist = 0.3f;
+                        Vector3 toTarget = targetPos - smolUpperArm.position;
+                        if (toTarget.magnitude > maxDist)
+                            targetPos = smolUpperArm.position + toTarget.normalized * maxDist;
                     }
-                    targetPos2 += transform.right * 0.12f + transform.forward * 0.08f;
-                    _rightIKProxy.position = targetPos2;
+                    targetPos += transform.right * 0.12f + transform.forward * 0.08f;
+                    _rightIKProxy.position = targetPos;
                     _rightIKProxy.rotation = beam.PhysGrabPointPuller.rotation;
                     _rightIKTarget         = _rightIKProxy;
                     _rightHintWeight       = 1f;
@@ -963,10 +962,10 @@ namespace UmamusumeSemiBots
                     // Pulls the hand 60% of the way from the grab point toward a fixed spot 1.2 up
                     // and 0.3 ahead of the root. Example: a grab point 1 m straight ahead of that
                     // spot leaves the hand 0.4 m ahead of it.
-                    float aimBlend2 = 0.6f;
+                    float aimBlend = 0.6f;
                     Vector3 beamTarget = beam.PhysGrabPointPuller.position;
                     Vector3 aimTarget = transform.position + transform.up * 1.2f + transform.forward * 0.3f;
-                    Vector3 blended = Vector3.Lerp(beamTarget, aimTarget, aimBlend2);
+                    Vector3 blended = Vector3.Lerp(beamTarget, aimTarget, aimBlend);
                     _rightIKProxy.position = blended;
                     _rightIKProxy.rotation = beam.PhysGrabPointPuller.rotation;
                     _rightIKTarget         = _rightIKProxy;
