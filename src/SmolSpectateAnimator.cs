@@ -225,8 +225,8 @@ public class SmolSpectateAnimator : MonoBehaviour
         // because joints require the Rigidbody on their object.
         var joints = gameObject.GetComponentsInChildren<CharacterJoint>(true);
         foreach (var j in joints) UnityEngine.Object.Destroy(j);
-        var cfg = gameObject.GetComponentsInChildren<ConfigurableJoint>(true);
-        foreach (var j in cfg) UnityEngine.Object.Destroy(j);
+        var configurableJoints = gameObject.GetComponentsInChildren<ConfigurableJoint>(true);
+        foreach (var j in configurableJoints) UnityEngine.Object.Destroy(j);
         var rbs = gameObject.GetComponentsInChildren<Rigidbody>(true);
         foreach (var rb in rbs) UnityEngine.Object.Destroy(rb);
         var caps = gameObject.GetComponentsInChildren<CapsuleCollider>(true);
@@ -354,12 +354,12 @@ public class SmolSpectateAnimator : MonoBehaviour
                 if (parentRb != null)
                     joint.connectedBody = parentRb;
                 // Twist is limited to -30 to 30 degrees, and both swing axes to 30 degrees.
-                var lim = new SoftJointLimit { limit = 30f };
-                var lim2 = new SoftJointLimit { limit = -30f };
-                joint.highTwistLimit = lim;
-                joint.lowTwistLimit = lim2;
-                joint.swing1Limit = lim;
-                joint.swing2Limit = lim;
+                var limit = new SoftJointLimit { limit = 30f };
+                var negativeLimit = new SoftJointLimit { limit = -30f };
+                joint.highTwistLimit = limit;
+                joint.lowTwistLimit = negativeLimit;
+                joint.swing1Limit = limit;
+                joint.swing2Limit = limit;
                 // The joint snaps back once its error passes 0.01 units or 5 degrees.
                 joint.enableProjection = true;
                 joint.projectionDistance = 0.01f;
@@ -367,13 +367,13 @@ public class SmolSpectateAnimator : MonoBehaviour
             }
 
             // Pin the hips to the death head's rigidbody, free to rotate.
-            if (rigidbodies.TryGetValue(HumanBodyBones.Hips, out var bottomRb))
+            if (rigidbodies.TryGetValue(HumanBodyBones.Hips, out var hipsRb))
             {
                 var headRb = deathHead.GetComponent<Rigidbody>() ??
                     deathHead.GetComponentInChildren<Rigidbody>();
                 if (headRb != null)
                 {
-                    var hipsJoint = bottomRb.gameObject.AddComponent<ConfigurableJoint>();
+                    var hipsJoint = hipsRb.gameObject.AddComponent<ConfigurableJoint>();
                     // Both anchors are zero and positions are locked, so the hips' origin is held
                     // at the head body's origin while rotating freely.
                     hipsJoint.autoConfigureConnectedAnchor = false;
@@ -392,9 +392,9 @@ public class SmolSpectateAnimator : MonoBehaviour
                     // Seed the hips with part of the head's velocity.
                     var headVel = headRb.velocity * 0.3f;
                     headVel = Vector3.ClampMagnitude(headVel, 3f);
-                    bottomRb.AddForce(headVel, ForceMode.VelocityChange);
+                    hipsRb.AddForce(headVel, ForceMode.VelocityChange);
                     // A random spin of up to 0.5 rad/s keeps falls from looking identical.
-                    bottomRb.AddTorque(UnityEngine.Random.insideUnitSphere * 0.5f,
+                    hipsRb.AddTorque(UnityEngine.Random.insideUnitSphere * 0.5f,
                         ForceMode.VelocityChange);
                 }
             }
