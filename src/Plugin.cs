@@ -661,9 +661,7 @@ namespace UmamusumeSemiBots
             highlight.gameObject.SetActive(false);
 
             // Gray out the button text.
-            var btnText = __instance.transform.Find("Menu Button - Customize/ButtonText")
-                .GetComponent<TextMeshProUGUI>();
-            btnText.color = new Color(0.5f, 0.5f, 0.5f, 1f);
+            menuButtonText.color = new Color(0.5f, 0.5f, 0.5f, 1f);
         }
     }
 
